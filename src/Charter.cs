@@ -1,0 +1,11 @@
+namespace KingdomCharters {
+	/// <summary>
+	/// Values index CharterState.Names, so keep this order; Standard is the default value.
+	/// </summary>
+	internal enum Charter {
+		Standard,
+		Merchant,
+		Forester,
+		Mason
+	}
+}
