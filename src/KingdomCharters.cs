@@ -7,17 +7,10 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
-using Logic;
-using Logic.Caravans;
-using Logic.Guests;
-using Logic.Resources;
-using Localization;
-using Start_Game;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using World;
 
 namespace KingdomCharters {
 [System.Serializable]
