@@ -1,4 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using TMPro;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.UI;
 using BepInEx.Bootstrap;
 using KingdomCharters;
 using SuperFantasyKingdom;
@@ -21,5 +27,17 @@ public abstract class HostTest : IDisposable {
 		Engine.RunFrame();
 	}
 	public void Dispose() => Engine.Reset();
+
+	protected static InputSystemUIInputModule Module => (InputSystemUIInputModule)EventSystem.current.currentInputModule;
+	protected static string Focused => EventSystem.current.currentSelectedGameObject?.name;
+	protected static void Press(ButtonControl key) { key.Press(); Engine.RunFrame(); }
+	protected static void Press(InputAction action) { action.Press(); Engine.RunFrame(); }
+	/// <summary>The texts shown under an object, each line the texts of one parent, as a player reads them.</summary>
+	protected static string[] Shown(GameObject root) {
+		var texts = new List<TMP_Text>();
+		root.transform.GetComponentsInChildren(false, texts);
+		return texts.GroupBy(text => text.transform.parent).Select(group => string.Join(" | ", group.Select(text => text.text))).ToArray();
+	}
+	protected static GameObject Menu => UnityEngine.Object.FindObjectsOfType<Canvas>().FirstOrDefault(canvas => canvas.name == "Kingdom Charters")?.gameObject;
 }
 }
