@@ -175,6 +175,17 @@ public class MenuTests : HostTest {
 	static void Fail() => throw new InvalidOperationException("scene missing");
 
 	[Fact]
+	public void ArrowKeysShowTheCardsFocusRingAndMovingTheMouseHidesIt() {
+		OpenMenu();
+		Press(Keys.rightArrowKey);
+		var ring = Part("Merchant Charter/Focus Ring");
+		Assert.True(ring.activeSelf);
+		UnityEngine.InputSystem.Mouse.current.delta.Set(new Vector2(3, 0));
+		Engine.RunFrame();
+		Assert.False(ring.activeSelf);
+	}
+
+	[Fact]
 	public void TheBackFooterShowsTheCancelBindingOfTheControlScheme() {
 		var input = GamepadManager.Instance.GetPlayerInput();
 		input.currentControlScheme = null;
