@@ -45,7 +45,6 @@ public sealed class ManualLogSource {
 	void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
 	public void LogInfo(object data) => Log("Info", data);
 	public void LogWarning(object data) => Log("Warning", data);
-	public void LogError(object data) => Log("Error", data);
 }
 }
 

@@ -76,8 +76,7 @@ public sealed class ResourceManager {
 		starting[resource.type] = (starting.TryGetValue(resource.type, out int q) ? q : 0) + resource.amount;
 	/// <summary>Tells the game's resource displays that a material's amount changed.</summary>
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	public void ResourceAmountChanged(ResourceType type) => Changes++;
-	public int Changes { get; private set; }
+	public void ResourceAmountChanged(ResourceType type) { }
 	static BuildingCity Store(ResourceType type) => CityManager.Instance.GetBuilding(RaceManager.Instance.GetBuildingTypeToTakeFrom(type));
 	/// <summary>The opening stock goes into its stores; a material without one stays in the starting stock.</summary>
 	[MethodImpl(MethodImplOptions.NoInlining)]
@@ -116,7 +115,6 @@ public sealed class DialogueCollection {
 	Action<bool> open;
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	public void Trigger(Action<bool> callback) => open = callback;
-	public bool IsOpen => open != null;
 	public void End(bool accepted = true) { var callback = open; open = null; callback?.Invoke(accepted); }
 }
 public sealed class King : MonoBehaviour {

@@ -11,7 +11,6 @@ public delegate void UnityAction();
 public class UnityEvent {
 	readonly List<UnityAction> listeners = new List<UnityAction>();
 	public void AddListener(UnityAction call) => listeners.Add(call);
-	public void RemoveAllListeners() => listeners.Clear();
 	public void Invoke() { foreach (var call in listeners.ToArray()) call(); }
 }
 }

@@ -68,7 +68,7 @@ public sealed class GameObject : Object {
 	public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
 	internal void Dispose() {
 		if (destroyed) return;
-		foreach (Transform child in transform.children.ToArray()) child.gameObject.Dispose();
+		foreach (var child in transform.children.ToArray()) child.gameObject.Dispose();
 		foreach (var component in components.Skip(1).ToArray()) component.Dispose();
 		transform.SetParent(null, false);
 		destroyed = transform.destroyed = true; live.Remove(this);
@@ -106,7 +106,7 @@ public class Behaviour : Component {
 }
 public class MonoBehaviour : Behaviour { }
 
-public class Transform : Component, System.Collections.IEnumerable {
+public class Transform : Component {
 	internal readonly List<Transform> children = new List<Transform>();
 	public Transform parent { get; private set; }
 	public void SetParent(Transform newParent, bool worldPositionStays) {
@@ -114,9 +114,6 @@ public class Transform : Component, System.Collections.IEnumerable {
 		parent = newParent;
 		newParent?.children.Add(this);
 	}
-	public int childCount => children.Count;
-	public Transform GetChild(int index) => children[index];
-	public System.Collections.IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 	public Transform Find(string path) {
 		Transform found = this;
 		foreach (var part in path.Split('/')) {
@@ -233,7 +230,6 @@ public struct Vector2 {
 	public static Vector2 operator /(Vector2 a, float f) => new Vector2(a.x / f, a.y / f);
 	public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
 	public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-	public override string ToString() => $"({x}, {y})";
 }
 public struct Vector3 {
 	public float x, y, z;
@@ -263,9 +259,7 @@ public sealed class Texture2D : Object {
 	public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; }
 }
 public sealed class Sprite : Object {
-	public Texture2D texture { get; private set; }
-	public Rect rect { get; private set; }
-	public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+	public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { name = texture.name };
 }
 public static class ImageConversion {
 	/// <summary>Takes the PNG's size from its header; pixels are not kept.</summary>
