@@ -31,7 +31,6 @@ public abstract class HostTest : IDisposable {
 	protected static InputSystemUIInputModule Module => (InputSystemUIInputModule)EventSystem.current.currentInputModule;
 	protected static string Focused => EventSystem.current.currentSelectedGameObject?.name;
 	protected static void Press(ButtonControl key) { key.Press(); Engine.RunFrame(); }
-	protected static void Press(InputAction action) { action.Press(); Engine.RunFrame(); }
 	/// <summary>The texts shown under an object, each line the texts of one parent, as a player reads them.</summary>
 	protected static string[] Shown(GameObject root) {
 		var texts = new List<TMP_Text>();
