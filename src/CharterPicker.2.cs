@@ -160,9 +160,9 @@ namespace KingdomCharters
             if (keyboard != null && input?.move?.action?.WasPerformedThisFrame() != true)
             { if (keyboard.downArrowKey.wasPressedThisFrame) Step(1); else if (keyboard.upArrowKey.wasPressedThisFrame) Step(-1); }
             // Enter only acts when the submit action did not fire this frame, so one press cannot
-            // click twice.
+            // click twice. A click that closed the menu ends here, so focus stays on Play.
             if (keyboard?.enterKey.wasPressedThisFrame == true && input?.submit?.action?.WasPerformedThisFrame() != true)
-            { int submit = FocusIndex(); if (submit >= 0) buttons[submit].onClick.Invoke(); }
+            { int submit = FocusIndex(); if (submit >= 0) buttons[submit].onClick.Invoke(); if (!IsOpen) return; }
             int index = FocusIndex();
             // Focus can be lost to a pointer click on empty space. It is then put back on a
             // button.
