@@ -18,7 +18,7 @@ namespace KingdomCharters {
 		/// Used on read to skip saves without the member, and on write to avoid appending it twice.
 		/// </summary>
 		private static readonly Regex StateMember = new Regex(
-		"\"kingdomChartersV1\"\\s*:",
+		StateProperty + "\\s*:",
 		RegexOptions.CultureInvariant);
 		/// <summary>
 		/// "_challenge_game" also ends in "_game", so it has to be excluded separately.
@@ -160,7 +160,7 @@ namespace KingdomCharters {
 				// {"a":1,"kingdomChartersV1":{...}}.
 				int last = __1.LastIndexOf('}');
 				if (last >= 0) {
-					__1 = __1.Insert(last, ",\"kingdomChartersV1\":" +
+					__1 = __1.Insert(last, "," + StateProperty + ":" +
 					              JsonUtility.ToJson(plugin.Run));
 				}
 			}
