@@ -6,7 +6,6 @@ using SuperFantasyKingdom;
 using SuperFantasyKingdom.Buildings;
 using SuperFantasyKingdom.UI;
 using UnityEngine;
-using UnityEngine.Events;
 
 namespace KingdomCharters {
 	// ---------------------------------------------------------------------
@@ -61,13 +60,11 @@ namespace KingdomCharters {
 			if (!HasMaterialPair) {
 				return "This kingdom needs two distinct stored materials for a supply charter. Continue with Standard Run.";
 			}
-			// These locals shadow the fields: gift is always the WOOD name here, and the Mason
-			// text swaps the two.
-			string gift = MaterialName(ResourceType.WOOD);
-			string owed = MaterialName(ResourceType.STONE);
+			string wood = MaterialName(ResourceType.WOOD);
+			string stone = MaterialName(ResourceType.STONE);
 			return choice == Charter.Forester
-				? $"Gain 3 {gift}. Repay 2 {owed} from later deliveries."
-				: $"Gain 2 {owed}. Repay 3 {gift} from later deliveries.";
+				? $"Gain 3 {wood}. Repay 2 {stone} from later deliveries."
+				: $"Gain 2 {stone}. Repay 3 {wood} from later deliveries.";
 		}
 		internal static bool HasMaterialPair => owed != 0;
 
@@ -159,12 +156,12 @@ namespace KingdomCharters {
 					message.SetMessage(CharterState.Names[(int)run.choice] +
 					                   "\n" + MaterialTerms(run.choice));
 					if (HasMaterialPair) {
-						message.SetCancel("Standard Run", new UnityAction(() => Answer(false)));
-						message.SetAccept("Accept Charter", new UnityAction(() => Answer(true)));
+						message.SetCancel("Standard Run", () => Answer(false));
+						message.SetAccept("Accept Charter", () => Answer(true));
 					} else {
 						// No custom charter to refuse; vanilla then applies its normal opening.
 						message.RemoveCancel();
-						message.SetAccept("Standard Run", new UnityAction(() => Answer(false)));
+						message.SetAccept("Standard Run", () => Answer(false));
 					}
 				}
 				callback = Review;
