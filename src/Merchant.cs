@@ -160,10 +160,10 @@ internal static class Merchant {
 			if (!ReferenceEquals(pricing, __instance) || __result == null) return;
 			var card = __result.GetComponent<UICardItem>();
 			if (card == null) return;
-			long? charter = RegisterImmediatePick(__instance, card, item.GetIdentifier(), costs);
-			if (!charter.HasValue) return;
+			long? required = RegisterImmediatePick(__instance, card, item.GetIdentifier(), costs);
+			if (!required.HasValue) return;
 			var text = Description(card);
-			if (text != null) text.text = (charter == 1 ? "Merchant Charter: 1 coin" : $"Merchant Charter: +1 coin ({charter} coins required)")
+			if (text != null) text.text = (required == 1 ? "Merchant Charter: 1 coin" : $"Merchant Charter: +1 coin ({required} coins required)")
 			 + "\n" + text.text;
 		}
 	}
