@@ -157,8 +157,7 @@ sealed class CharterPicker : MonoBehaviour {
             // Two footers take 2*230 + 16 = 476, so left = (732 - 476) / 2 = 128 and Start sits at
             // 374.
             int left = (panelWidth - totalWidth) / 2;
-            startButton = 
-                Footer("Start Run", left + FooterWidth + FooterGap, Commit, out TMP_Text startLabel);
+            startButton = Footer("Start Run", left + FooterWidth + FooterGap, Commit, out _);
             buttons.Add(startButton);
             backButton = AddBack("Back to Charters", left);
         }
@@ -178,10 +177,10 @@ sealed class CharterPicker : MonoBehaviour {
         Focus(review ? startButton : buttons[selected]);
     }
     static string AvailabilityReason(int index, RaceManager race) {
-        if (index == 1 && Plugin.DailyCaravan) {
+        if (index == (int)Charter.Merchant && Plugin.DailyCaravan) {
             return "Daily Caravan sets the schedule.";
         }
-        if (index >= 2 && race != null && !Supplies.TryMaterials(race, out _, out _)) {
+        if (index >= (int)Charter.Forester && race != null && !Supplies.TryMaterials(race, out _, out _)) {
             return "This kingdom needs two distinct stored materials.";
         }
         return null;
@@ -196,7 +195,7 @@ sealed class CharterPicker : MonoBehaviour {
         }
         return AvailabilityReason(index, race);
     }
-    static string Benefit(int index) => index == 1 && Merchant.OtherSchedule
+    static string Benefit(int index) => index == (int)Charter.Merchant && Merchant.OtherSchedule
         ? "Another mod controls arrivals." : CharterState.Benefits[index];
 
     void Inspect(int index) {
@@ -471,7 +470,7 @@ sealed class CharterPicker : MonoBehaviour {
             CenterLabel(rect, "Unavailable", 22, 233, 236, 31, 22).color = Gold;
             CenterLabel(rect, reason, 22, 273, 236, 102, 23);
         }
-        else if (index == 0) {
+        else if (index == (int)Charter.Standard) {
             CenterLabel(rect, Benefit(index), 22, 232, 236, 74, 22);
         }
         else {
