@@ -91,11 +91,11 @@ internal sealed class DebtHud : MonoBehaviour {
 		unitRow = units == null ? null : UnitRow(units);
 		// Nearly opaque plate keeps the due amount readable above the unit row.
 		var panel = new GameObject("Balance", typeof(RectTransform), typeof(Image));
-		var parent = plate = (RectTransform)panel.transform;
-		parent.SetParent(root.transform, false);
-		parent.pivot = parent.anchorMin = parent.anchorMax = new Vector2(.5f, 0f);
-		parent.anchoredPosition = new Vector2(0f, 9f);
-		parent.sizeDelta = new Vector2(210f, 29f);
+		plate = (RectTransform)panel.transform;
+		plate.SetParent(root.transform, false);
+		plate.pivot = plate.anchorMin = plate.anchorMax = new Vector2(.5f, 0f);
+		plate.anchoredPosition = new Vector2(0f, 9f);
+		plate.sizeDelta = new Vector2(210f, 29f);
 		var image = panel.GetComponent<Image>();
 		image.color = new Color32(23, 26, 35, 230);
 		image.raycastTarget = false;
@@ -104,14 +104,14 @@ internal sealed class DebtHud : MonoBehaviour {
 		materialIcon.raycastTarget = false;
 		materialIcon.preserveAspect = true;
 		var materialRect = materialIcon.rectTransform;
-		materialRect.SetParent(parent, false);
+		materialRect.SetParent(plate, false);
 		materialRect.pivot = materialRect.anchorMin = materialRect.anchorMax = new Vector2(0f, .5f);
 		materialRect.anchoredPosition = new Vector2(8f, 0f);
 		materialRect.sizeDelta = new Vector2(22f, 22f);
 		var text = new GameObject("Debt", typeof(RectTransform), typeof(TextMeshProUGUI));
 		label = text.GetComponent<TextMeshProUGUI>();
 		var textRect = label.rectTransform;
-		textRect.SetParent(parent, false);
+		textRect.SetParent(plate, false);
 		textRect.anchorMin = Vector2.zero; textRect.anchorMax = Vector2.one;
 		textRect.offsetMin = new Vector2(6, 2); textRect.offsetMax = new Vector2(-6, -2);
 		var game = UIManager.Instance.GetComponentInChildren<TMP_Text>(true);
